@@ -1,0 +1,50 @@
+/*
+ * Runs a script through the example's own host, as `dotnet run --project example` does, and
+ * returns all it printed. The plugin's static state lasts for the whole process, as in the game,
+ * so each run first puts it back to how a fresh process finds it.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BigIslands.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BigIslands.Tests
+{
+    internal static class Script
+    {
+        public static string NewFolder() { return Directory.CreateTempSubdirectory("bigislands").FullName; }
+
+        public static string Config(string folder) { return Path.Combine(folder, "BepInEx", "config", "com.bigislands.muck.cfg"); }
+
+        public static string Run(string folder, params string[] lines)
+        {
+            Fresh();
+            var old = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { new Host(folder).Run(new StringReader(string.Join("\n", lines))); }
+            finally { Console.SetOut(old); }
+            return output.ToString();
+        }
+
+        /// <summary>Static fields as a new process has them.</summary>
+        private static void Fresh()
+        {
+            foreach (var type in typeof(Plugin).Assembly.GetTypes())
+                foreach (var f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (f.IsLiteral || type.ContainsGenericParameters) continue;
+                    if (!f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                    else f.FieldType.GetMethod("Clear", Type.EmptyTypes)?.Invoke(f.GetValue(null), null);
+                }
+            typeof(WorldState).GetProperty("Current").SetValue(null, WorldSettings.Vanilla);
+            MapGenerator.mapChunkSize = 241;
+            var save = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "MuckSaveGame");
+            save?.GetTypes().First(t => t.Name == "LoadManager").GetField("selectedSavePath").SetValue(null, null);
+        }
+    }
+}
