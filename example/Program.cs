@@ -83,10 +83,17 @@ namespace BigIslands.Example
             Frames.Step();
         }
 
-        private void Frame(int count = 1)
+        /// <summary>
+        /// Runs frames; by default the one that takes a command's input and the next, which draws
+        /// its result for `screen`.
+        /// </summary>
+        private void Frame(int count = 2)
         {
-            for (int i = 0; i < count; i++) Frames.Step();
-            foreach (var unused in GUI.Unused) Console.WriteLine("nothing on screen took: " + unused);
+            for (int i = 0; i < count; i++)
+            {
+                Frames.Step();
+                foreach (var unused in GUI.Unused) Console.WriteLine("nothing on screen took: " + unused);
+            }
         }
 
         private void Command(string line)

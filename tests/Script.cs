@@ -20,13 +20,21 @@ namespace BigIslands.Tests
 
         public static string Config(string folder) { return Path.Combine(folder, "BepInEx", "config", "com.bigislands.muck.cfg"); }
 
-        public static string Run(string folder, params string[] lines)
+        /// <summary>A host on a fresh process's state, to run several scripts on in turn.</summary>
+        public static Host Start(string folder)
         {
             Fresh();
+            return new Host(folder);
+        }
+
+        public static string Run(string folder, params string[] lines) { return Run(Start(folder), lines); }
+
+        public static string Run(Host host, params string[] lines)
+        {
             var old = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
-            try { new Host(folder).Run(new StringReader(string.Join("\n", lines))); }
+            try { host.Run(new StringReader(string.Join("\n", lines))); }
             finally { Console.SetOut(old); }
             return output.ToString();
         }

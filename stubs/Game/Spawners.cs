@@ -25,10 +25,9 @@ public class StructureSpawner : MonoBehaviour
     }
 }
 
-/// <summary>Places between minCaves and maxCaves caves.</summary>
 public class CaveSpawner : MonoBehaviour
 {
-    public int minCaves, maxCaves;
+    public int minCaves = 3, maxCaves = 6;
     private List<GameObject> structures;
 
     internal List<GameObject> Placed { get { return structures; } }
@@ -36,10 +35,10 @@ public class CaveSpawner : MonoBehaviour
     private void Awake() { structures = GameScene.Place("Cave", 3, minCaves, maxCaves, new Vector3(12f, 8f, 12f)); }
 }
 
-/// <summary>Places between minCaves and maxCaves camps (the game names the counts so).</summary>
+/// <summary>Camps, counted in fields named as the caves'.</summary>
 public class CampSpawner : MonoBehaviour
 {
-    public int minCaves, maxCaves;
+    public int minCaves = 2, maxCaves = 4;
     private List<GameObject> structures;
 
     internal List<GameObject> Placed { get { return structures; } }
@@ -47,10 +46,10 @@ public class CampSpawner : MonoBehaviour
     private void Awake() { structures = GameScene.Place("Camp", 4, minCaves, maxCaves, new Vector3(8f, 4f, 8f)); }
 }
 
-/// <summary>Places nZones zones, each spawning one mob: every sixth from the second flies, from the third is Bob.</summary>
+/// <summary>Zones of one mob each: of every six, the second flies and the third is Bob.</summary>
 public class MobZoneGenerator : MonoBehaviour
 {
-    public int nZones;
+    public int nZones = 12;
     internal List<GameObject> zones;
 
     private void Awake()
@@ -64,20 +63,19 @@ public class MobZoneGenerator : MonoBehaviour
     }
 }
 
-/// <summary>Places nZones zones for trees, stones and plants.</summary>
 public class PickupZoneGenerator : MonoBehaviour
 {
-    public int nZones;
+    public int nZones = 40;
     internal List<GameObject> zones;
 
     private void Awake() { zones = GameScene.Place("Pickup zone", 6, nZones, nZones, Vector3.zero); }
 }
 
-/// <summary>Draws chunked resources near the player; the fields are set before Awake.</summary>
+/// <summary>Draws chunked resources near the player.</summary>
 public class DrawChunks : MonoBehaviour
 {
-    public int nChunks;
-    public float minRenderDistance, drawDistance;
+    public int nChunks = 256;
+    public float minRenderDistance = 400f, drawDistance = 600f;
     public ResourceGenerator resourceGen;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -89,20 +87,18 @@ public class ResourceGenerator : MonoBehaviour
     public ResourcePrefab[] resourcePrefabs;
 }
 
-/// <summary>One kind of resource a generator spawns.</summary>
 public class ResourcePrefab
 {
     public GameObject prefab;
 }
 
-/// <summary>Marks something the player picks up.</summary>
 public class PickupInteract : MonoBehaviour
 {
 }
 
 public class GenerateNavmesh : MonoBehaviour
 {
-    /// <summary>Covers the whole square of the map.</summary>
+    /// <summary>The nav mesh covers the whole map.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GenerateNavMesh()
     {

@@ -84,16 +84,13 @@ public class MapGenerator : MonoBehaviour
         heightMap = noise;
         int n = noise.GetLength(0);
         var data = new MeshData(n);
-        for (int y = 0, i = 0; y < n; y++)
+        for (int y = 0, i = 0, t = 0; y < n; y++)
             for (int x = 0; x < n; x++, i++)
             {
                 data.vertices[i] = GameScene.Point(x, y, n, terrainData.Height(noise[x, y]));
                 data.uvs[i] = new Vector2(x / (n - 1f), y / (n - 1f));
                 if (x < n - 1 && y < n - 1)
-                {
-                    data.AddTriangle(i, i + n, i + n + 1);
-                    data.AddTriangle(i, i + n + 1, i + 1);
-                }
+                    foreach (int k in new[] { i, i + n, i + n + 1, i, i + n + 1, i + 1 }) data.triangles[t++] = k;
             }
         var ground = World.Instance.worldMesh;
         ground.sharedMesh = data.CreateMesh();
@@ -108,20 +105,12 @@ public class MeshData
     public Vector3[] vertices;
     public int[] triangles;
     public Vector2[] uvs;
-    private int _next;
 
     public MeshData(int side)
     {
         vertices = new Vector3[side * side];
         uvs = new Vector2[side * side];
         triangles = new int[(side - 1) * (side - 1) * 6];
-    }
-
-    public void AddTriangle(int a, int b, int c)
-    {
-        triangles[_next++] = a;
-        triangles[_next++] = b;
-        triangles[_next++] = c;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -167,44 +156,48 @@ public static class GameScene
         if (_scene != null) Object.Destroy(_scene);
         GameManager.seed = seed;
         NavMesh.built = false;
-        Box = Shape(new[] { -0.5f, 0.5f }, new[] { -0.5f, 0.5f }, new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 });
+        var corners = new Vector3[8];
+        for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2) - 0.5f);
+        Box = new Mesh { name = "Box", vertices = corners, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
+        Box.RecalculateNormals();
         Standard = new Material(Shader.Find("Standard"));
         _scene = new GameObject("Game scene");
 
-        var world = Make("World", _scene.transform);
+        var world = Make("World", null);
         var gen = world.AddComponent<MapGenerator>();
         gen.terrainData.heightCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.3f, 0.1f), new Keyframe(1f, 1f));
         gen.terrainData.heightMultiplier = 100f;
         var w = world.AddComponent<World>();
-        var sea = Make("Water", world.transform);
-        sea.AddComponent<MeshFilter>().sharedMesh = Shape(new[] { 0f }, new[] { -1f, 1f }, new[] { 0, 2, 1, 1, 2, 3 });
-        sea.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Water"));
-        // Wide enough for the normal island only: 241 * 12 / 2 + 200.
-        sea.transform.localPosition = new Vector3(0f, SeaLevel, 0f);
-        sea.transform.localScale = new Vector3(1646f, 1f, 1646f);
-        w.water = sea.transform;
+        // A flat slab, half as wide as the normal island plus 200 m: 241 * 12 / 2 + 200 = 1646.
+        w.water = Thing("Water", world.transform, new Material(Shader.Find("Custom/Water"))).transform;
+        w.water.localPosition = new Vector3(0f, SeaLevel, 0f);
+        w.water.localScale = new Vector3(3292f, 1f, 3292f);
         var ground = Make("World mesh", world.transform);
         ground.layer = GroundLayer;
         w.worldMesh = ground.AddComponent<MeshFilter>();
-        ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        ground.AddComponent<MeshRenderer>().sharedMaterial = Standard;
 
-        var manager = Add<GameManager>("GameManager", _scene.transform);
+        var manager = Make("GameManager", null).AddComponent<GameManager>();
         manager.whatIsGround = 1 << GroundLayer;
-        var res = Make("ResourceGen", manager.transform);
+        var res = manager.resourceGen = Make("ResourceGen", manager.transform);
         res.SetActive(false);
-        manager.resourceGen = res;
-        Add<StructureSpawner>("ShrineGenerator", res.transform).nShrines = 20;
-        Add<StructureSpawner>("StructureGenerator", res.transform).nShrines = 30;
-        var caves = Add<CaveSpawner>("CaveSpawner", res.transform);
-        caves.minCaves = 3;
-        caves.maxCaves = 6;
-        var camps = Add<CampSpawner>("CampSpawner", res.transform);
-        camps.minCaves = 2;
-        camps.maxCaves = 4;
-        Add<MobZoneGenerator>("MobZoneGenerator", res.transform).nZones = 12;
-        Add<PickupZoneGenerator>("PickupZoneGenerator", res.transform).nZones = 40;
-        Chunks("Pickup chunks", res.transform, true);
-        Chunks("Resource chunks", res.transform, false);
+        Make("ShrineGenerator", res.transform).AddComponent<StructureSpawner>().nShrines = 20;
+        Make("StructureGenerator", res.transform).AddComponent<StructureSpawner>().nShrines = 30;
+        Make("CaveSpawner", res.transform).AddComponent<CaveSpawner>();
+        Make("CampSpawner", res.transform).AddComponent<CampSpawner>();
+        Make("MobZoneGenerator", res.transform).AddComponent<MobZoneGenerator>();
+        Make("PickupZoneGenerator", res.transform).AddComponent<PickupZoneGenerator>();
+        foreach (bool pickups in new[] { true, false })
+        {
+            var chunks = Make(pickups ? "Pickup chunks" : "Resource chunks", res.transform);
+            chunks.AddComponent<ResourceGenerator>().resourcePrefabs = new[]
+            {
+                Prefab(pickups ? "Rock pickup" : "Tree", pickups, "Standard"),
+                Prefab(pickups ? "Stick pickup" : "Rock", pickups, "Standard", "_NORMALMAP"),
+                Prefab(pickups ? "Flower pickup" : "Bush", pickups, "Custom/Foliage"),
+            };
+            chunks.AddComponent<DrawChunks>();
+        }
 
         RenderSettings.fog = true;
         RenderSettings.fogMode = FogMode.Linear;
@@ -212,13 +205,13 @@ public static class GameScene
         RenderSettings.fogEndDistance = 450f;
         gen.GenerateMap();
         res.SetActive(true);
-        Add<PlayerMovement>("Player", _scene.transform);
-        Add<MoveCamera>("Camera", _scene.transform);
+        Make("Player", null).AddComponent<PlayerMovement>();
+        Make("Camera", null).AddComponent<MoveCamera>();
         MovePlayer(0f, 0f);
         world.AddComponent<GenerateNavmesh>().GenerateNavMesh();
     }
 
-    /// <summary>A new object under a parent (under an inactive one its components sleep).</summary>
+    /// <summary>A new object under a parent, else the scene (under an inactive one its components sleep).</summary>
     internal static GameObject Make(string name, Transform parent)
     {
         var go = new GameObject(name);
@@ -226,45 +219,19 @@ public static class GameScene
         return go;
     }
 
-    private static T Add<T>(string name, Transform parent) where T : Component
-    {
-        return Make(name, parent).AddComponent<T>();
-    }
-
-    /// <summary>A box (three axes of corners) or a flat sheet (one height) around the origin.</summary>
-    private static Mesh Shape(float[] ys, float[] xz, int[] triangles)
-    {
-        var points = new List<Vector3>();
-        foreach (float z in xz)
-            foreach (float y in ys)
-                foreach (float x in xz)
-                    points.Add(new Vector3(x, y, z));
-        var mesh = new Mesh { vertices = points.ToArray(), triangles = triangles };
-        mesh.RecalculateNormals();
-        return mesh;
-    }
-
-    private static void Chunks(string name, Transform parent, bool pickups)
+    /// <summary>A box with a renderer.</summary>
+    private static GameObject Thing(string name, Transform parent, Material material)
     {
         var go = Make(name, parent);
-        go.AddComponent<ResourceGenerator>().resourcePrefabs = new[]
-        {
-            Prefab(pickups ? "Rock pickup" : "Tree", pickups, "Standard"),
-            Prefab(pickups ? "Stick pickup" : "Rock", pickups, "Standard", "_NORMALMAP"),
-            Prefab(pickups ? "Flower pickup" : "Bush", pickups, "Custom/Foliage"),
-        };
-        var chunks = go.AddComponent<DrawChunks>();
-        chunks.nChunks = 256;
-        chunks.minRenderDistance = 400f;
-        chunks.drawDistance = 600f;
+        go.AddComponent<MeshFilter>().sharedMesh = Box;
+        go.AddComponent<MeshRenderer>().sharedMaterial = material;
+        return go;
     }
 
     private static ResourcePrefab Prefab(string name, bool pickup, string shader, params string[] keywords)
     {
-        var go = Make(name, null);
+        var go = Thing(name, null, new Material(Shader.Find(shader)) { shaderKeywords = keywords });
         go.SetActive(false);
-        go.AddComponent<MeshFilter>().sharedMesh = Box;
-        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find(shader)) { shaderKeywords = keywords };
         if (pickup) go.AddComponent<PickupInteract>();
         return new ResourcePrefab { prefab = go };
     }
@@ -276,7 +243,7 @@ public static class GameScene
 
     /// <summary>
     /// Asks the noise map for the seed again and places min to max objects on land, chosen by
-    /// Random seeded from the seed and salt; a size other than zero gives each a box renderer.
+    /// Random seeded from the seed and salt; a size other than zero makes each a box.
     /// </summary>
     internal static List<GameObject> Place(string what, int salt, int min, int max, Vector3 size)
     {
@@ -294,28 +261,23 @@ public static class GameScene
                 int x = Random.Range(1, n - 1), y = Random.Range(1, n - 1);
                 at = Point(x, y, n, gen.terrainData.Height(noise[x, y]));
             }
-            var go = Make(what + " " + i, null);
+            var go = size != Vector3.zero ? Thing(what + " " + i, null, Standard) : Make(what + " " + i, null);
             go.transform.position = at + Vector3.up * (size.y / 2f);
-            if (size != Vector3.zero)
-            {
-                go.transform.localScale = size;
-                go.AddComponent<MeshFilter>().sharedMesh = Box;
-                go.AddComponent<MeshRenderer>().sharedMaterial = Standard;
-            }
+            go.transform.localScale = size != Vector3.zero ? size : Vector3.one;
             placed.Add(go);
         }
         return placed;
     }
 
     /// <summary>A mob of that kind standing on the nav mesh at a point: the agent first, then the mob.</summary>
-    internal static Mob Spawn(System.Type kind, Vector3 at, float offset)
+    internal static void Spawn(System.Type kind, Vector3 at, float offset)
     {
         var go = Make(kind.Name, null);
         var agent = go.AddComponent<NavMeshAgent>();
         agent.navPosition = at;
         agent.baseOffset = offset;
         go.transform.position = at + Vector3.up * offset;
-        return (Mob)go.AddComponent(kind);
+        go.AddComponent(kind);
     }
 
     /// <summary>Moves the player and the camera to 2 m above the ground at x, z.</summary>
@@ -336,8 +298,7 @@ public static class GameScene
     {
         var text = new StringBuilder();
         if (World.Instance == null) return "no world\n";
-        var mesh = World.Instance.worldMesh.sharedMesh;
-        var v = mesh.vertices;
+        var v = World.Instance.worldMesh.sharedMesh.vertices;
         int side = Mathf.RoundToInt(Mathf.Sqrt(v.Length));
         float step = 0f;
         for (int i = 0; i < v.Length; i++)
@@ -361,15 +322,9 @@ public static class GameScene
             structures.AddRange(s.Placed);
         }
         foreach (var s in res.GetComponentsInChildren<CaveSpawner>(true))
-        {
-            Line(text, "{0}: minCaves {1}, maxCaves {2}, placed {3}", s.name, s.minCaves, s.maxCaves, s.Placed.Count);
-            structures.AddRange(s.Placed);
-        }
+            structures.AddRange(Caves(text, s.name, s.minCaves, s.maxCaves, s.Placed));
         foreach (var s in res.GetComponentsInChildren<CampSpawner>(true))
-        {
-            Line(text, "{0}: minCaves {1}, maxCaves {2}, placed {3}", s.name, s.minCaves, s.maxCaves, s.Placed.Count);
-            structures.AddRange(s.Placed);
-        }
+            structures.AddRange(Caves(text, s.name, s.minCaves, s.maxCaves, s.Placed));
         foreach (var s in res.GetComponentsInChildren<MobZoneGenerator>(true))
             Line(text, "{0}: nZones {1}, placed {2}", s.name, s.nZones, s.zones.Count);
         foreach (var s in res.GetComponentsInChildren<PickupZoneGenerator>(true))
@@ -397,6 +352,12 @@ public static class GameScene
         foreach (var m in Object.FindObjectsOfType<Mob>())
             Line(text, "{0} at {1}, base offset {2:0.##}", m.GetType().Name, At(m.transform.position), m.GetComponent<NavMeshAgent>().baseOffset);
         return text.ToString();
+    }
+
+    private static List<GameObject> Caves(StringBuilder text, string name, int min, int max, List<GameObject> placed)
+    {
+        Line(text, "{0}: minCaves {1}, maxCaves {2}, placed {3}", name, min, max, placed.Count);
+        return placed;
     }
 
     private static bool Drawn(Texture2D picture, int row)
