@@ -101,6 +101,12 @@ namespace BigIslands.Tests
             log = Script.Run(host, "screen", "member Gus bi.ground=" + mine, "wait 1");
             Assert.Contains("label \"Fay has a different island. Use the same map mods and start again.\"", log);
             Assert.Contains("Gus has the same island (biggest gap 0.0 m)", log);
+
+            // The next world is compared anew.
+            log = Script.Run(host, "start", "wait 1", "data");
+            mine = Regex.Match(log, @"Me \(\d+\) bi.ground = (\S+)").Groups[1].Value;
+            log = Script.Run(host, "member Dee bi.ground=" + mine, "wait 1");
+            Assert.Contains("Dee has the same island (biggest gap 0.0 m)", log);
         }
     }
 }

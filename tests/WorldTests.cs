@@ -43,6 +43,7 @@ namespace BigIslands.Tests
 
             var vanilla = Script.Run(Script.NewFolder(), "lobby", "seed 12345", "start", "wait 1", "world");
             Assert.True(Number(vanilla, @"steepest step ([\d.]+)") > 40f);
+            Assert.Contains("performance: ground in 16 pieces", vanilla);
             var blocked = Script.Run(Script.NewFolder(), "with BetterBiggerMaps", "lobby", "seed 12345", "start", "wait 1", "world");
             string Made(string text) { return Regex.Replace(text, @"(?s).*> world\n|Pickup chunks.*?\nsea|ground pieces.*", "").Trim(); }
             Assert.Equal(Made(blocked), Made(vanilla));

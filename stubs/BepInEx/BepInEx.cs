@@ -82,7 +82,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error", data); }
-        public void LogMessage(object data) { Log("Message", data); }
-        public void LogDebug(object data) { Log("Debug", data); }
     }
 }

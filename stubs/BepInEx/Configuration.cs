@@ -126,7 +126,6 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition Definition { get; protected set; }
         public ConfigDescription Description { get; protected set; }
-        public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
 
         /// <summary>Invariant text: enums by name, bools as true/false.</summary>
@@ -149,7 +148,6 @@ namespace BepInEx.Configuration
             _value = Clamp(value);
         }
 
-        public override Type SettingType => typeof(T);
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
         /// <summary>Clamped to the range, if any; a changed value saves the file at once.</summary>

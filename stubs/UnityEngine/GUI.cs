@@ -57,14 +57,6 @@ namespace UnityEngine
             return _pixels[Mathf.Max(0, Mathf.Min(height - 1, y)) * width + Mathf.Max(0, Mathf.Min(width - 1, x))];
         }
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length != _pixels.Length) throw new ArgumentException("wrong pixel count");
-            Array.Copy(colors, _pixels, _pixels.Length);
-        }
-
-        public Color[] GetPixels() { return (Color[])_pixels.Clone(); }
-
         /// <summary>Nothing to upload: the pixels read back as they were set.</summary>
         public void Apply() { }
     }

@@ -30,11 +30,6 @@ namespace UnityEngine
         }
 
         public static bool GetKeyDown(KeyCode key) { return _down.Contains(key); }
-
-        /// <summary>A pressed key is held for its one frame only.</summary>
-        public static bool GetKey(KeyCode key) { return _down.Contains(key); }
-
-        public static bool anyKeyDown { get { return _down.Count > 0; } }
     }
 
     public static class Screen
