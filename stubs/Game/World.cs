@@ -201,7 +201,6 @@ public static class GameScene
 
         RenderSettings.fog = true;
         RenderSettings.fogMode = FogMode.Linear;
-        RenderSettings.fogStartDistance = 150f;
         RenderSettings.fogEndDistance = 450f;
         gen.GenerateMap();
         res.SetActive(true);

@@ -10,10 +10,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero { get { return new Vector2(0f, 0f); } }
-        public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
-        public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-        public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
         public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00})", x, y); }
     }
 
@@ -135,6 +131,5 @@ namespace UnityEngine
         public static float value { get { return (float)_random.NextDouble(); } }
         public static void InitState(int seed) { _random = new System.Random(seed); }
         public static int Range(int min, int max) { return _random.Next(min, max); }
-        public static float Range(float min, float max) { return min + (max - min) * value; }
     }
 }

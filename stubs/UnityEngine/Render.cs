@@ -88,10 +88,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
-        /// <summary>The same mesh as sharedMesh (no copy is made).</summary>
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
-    }
+        public Mesh sharedMesh { get; set; }    }
 
     public class Renderer : Component
     {
@@ -142,7 +139,7 @@ namespace UnityEngine
     {
         public static bool fog;
         public static FogMode fogMode = FogMode.Linear;
-        public static float fogStartDistance, fogEndDistance, fogDensity;
+        public static float fogEndDistance, fogDensity;
     }
 
     public struct Keyframe
