@@ -15,18 +15,10 @@ namespace BigIslands.Tests
 {
     public class InGameTests
     {
-        private static string Folder(string settings)
-        {
-            var folder = Script.NewFolder();
-            Directory.CreateDirectory(Path.GetDirectoryName(Script.Config(folder)));
-            File.WriteAllText(Script.Config(folder), settings);
-            return folder;
-        }
-
         [Fact]
         public void FarStructuresHideBehindTheFogAndTheGroundIsSplit()
         {
-            var host = Script.Start(Folder("[Island]\nSize = 361\n"));
+            var host = Script.Start(Script.NewFolder("[Island]\nSize = 361\n"));
             var log = Script.Run(host, "lobby", "seed 12345", "start", "wait 1", "world");
             Assert.Contains("performance: ground in 36 pieces", log);
             foreach (var line in new[] { "Pickup chunks: nChunks 576, minRenderDistance 240, drawDistance 300", "Rock pickup: shadows Off, instancing True",
@@ -50,7 +42,7 @@ namespace BigIslands.Tests
             Assert.Equal(new[] { "drawn", "hidden" }, states);
             Assert.Matches(@"fps: \d+ average, slowest frame \d+ ms, Large island", log);
 
-            log = Script.Run(Folder("[Performance]\nOptimize = false\n"), "lobby", "seed 3", "start", "wait 1", "world");
+            log = Script.Run(Script.NewFolder("[Performance]\nOptimize = false\n"), "lobby", "seed 3", "start", "wait 1", "world");
             Assert.DoesNotContain("performance:", log);
             Assert.Contains("ground pieces 1", log);
             Assert.Contains("Pickup chunks: nChunks 256, minRenderDistance 400, drawDistance 600", log);

@@ -38,12 +38,10 @@ namespace BigIslands.Tests
         [Fact]
         public void AConflictingPluginKeepsThePluginOffEverywhere()
         {
-            var folder = Script.NewFolder();
+            var folder = Script.NewFolder("[Island]\nSize = 361\n");
             Assert.DoesNotContain("changes the island", Script.Run(folder, "with SomethingElse", "lobby", "wait 1"));
             Assert.False(Plugin.Blocked);
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Script.Config(folder)));
-            File.WriteAllText(Script.Config(folder), "[Island]\nSize = 361\n");
             var log = Script.Run(folder, "with biggermap", "lobby", "wait 1", "data", "key F10", "screen", "seed 5", "start", "wait 1", "world");
             Assert.Contains("[Error  : Big Islands] biggermap changes the island too. Big Islands stays off until you remove it.", log);
             Assert.True(Plugin.Blocked);

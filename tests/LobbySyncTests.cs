@@ -12,18 +12,10 @@ namespace BigIslands.Tests
 {
     public class LobbySyncTests
     {
-        private static string Large()
-        {
-            var folder = Script.NewFolder();
-            Directory.CreateDirectory(Path.GetDirectoryName(Script.Config(folder)));
-            File.WriteAllText(Script.Config(folder), "[Island]\nSize = 361\n");
-            return folder;
-        }
-
         [Fact]
         public void TheHostPublishesItsChoiceAndListsPlayersWithoutThePlugin()
         {
-            var log = Script.Run(Large(), "lobby", "wait 1", "data", "key F10", "click HUGE", "wait 0.5", "data",
+            var log = Script.Run(Script.NewFolder("[Island]\nSize = 361\n"), "lobby", "wait 1", "data", "key F10", "click HUGE", "wait 0.5", "data",
                                  "member Bob", "member Cid bi.v=0", "member Dee bi.v=1", "wait 1", "screen");
             string me = Friend.Named("Me").Id.Value.ToString();
             Assert.Contains("Me (" + me + ") bi.v = 1", log);
@@ -46,7 +38,7 @@ namespace BigIslands.Tests
         [Fact]
         public void TheStartWaitsForPlayersWithoutThePlugin()
         {
-            var folder = Large();
+            var folder = Script.NewFolder("[Island]\nSize = 361\n");
             var log = Script.Run(folder, "lobby", "member Bob", "wait 1", "start", "screen", "click START ANYWAY", "wait 1");
             Assert.Contains("[Warning: Big Islands] start held back, no Big Islands on: Bob", log);
             Assert.Contains("button \"USE NORMAL ISLAND\"", log);
@@ -64,7 +56,7 @@ namespace BigIslands.Tests
         [Fact]
         public void TheSettingsRideOnTheStartPacket()
         {
-            var log = Script.Run(Large(), "lobby", "member Dee bi.v=1", "seed 77", "start", "wait 1");
+            var log = Script.Run(Script.NewFolder("[Island]\nSize = 361\n"), "lobby", "member Dee bi.v=1", "seed 77", "start", "wait 1");
             Assert.Contains("world: Large, 4.3 km wide, 2.2x the area, gentle slopes True, seed 77", log);
             Assert.Equal(2, ServerSend.Sent.Count);
             Assert.All(ServerSend.Sent, p => Assert.Equal("77 1112101681 361 1 100 100 100 100 100", p.ToString()));
@@ -84,7 +76,7 @@ namespace BigIslands.Tests
         [Fact]
         public void MembersOnTheSameSeedCompareTheirGround()
         {
-            var host = Script.Start(Large());
+            var host = Script.Start(Script.NewFolder("[Island]\nSize = 361\n"));
             var log = Script.Run(host, "lobby", "seed 9", "start", "wait 1", "data");
             var mine = Regex.Match(log, @"Me \(\d+\) bi.ground = (\S+)").Groups[1].Value;
             var prefix = mine.Substring(0, mine.IndexOf('|') + 1);

@@ -16,7 +16,15 @@ namespace BigIslands.Tests
 {
     internal static class Script
     {
-        public static string NewFolder() { return Directory.CreateTempSubdirectory("bigislands").FullName; }
+        /// <summary>A new game folder, with a config file holding these settings when given.</summary>
+        public static string NewFolder(string settings = null)
+        {
+            var folder = Directory.CreateTempSubdirectory("bigislands").FullName;
+            if (settings == null) return folder;
+            Directory.CreateDirectory(Path.GetDirectoryName(Config(folder)));
+            File.WriteAllText(Config(folder), settings);
+            return folder;
+        }
 
         public static string Config(string folder) { return Path.Combine(folder, "BepInEx", "config", "com.bigislands.muck.cfg"); }
 

@@ -13,14 +13,6 @@ namespace BigIslands.Tests
 {
     public class WorldTests
     {
-        private static string Configured(string settings)
-        {
-            var folder = Script.NewFolder();
-            Directory.CreateDirectory(Path.GetDirectoryName(Script.Config(folder)));
-            File.WriteAllText(Script.Config(folder), settings);
-            return folder;
-        }
-
         private static float Number(string log, string pattern)
         {
             return float.Parse(Regex.Match(log, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
@@ -29,7 +21,7 @@ namespace BigIslands.Tests
         [Fact]
         public void ALargeWorldIsBuiltToTheChosenSize()
         {
-            var log = Script.Run(Configured("[Island]\nSize = 361\n"), "lobby", "seed 12345", "start", "wait 1", "world");
+            var log = Script.Run(Script.NewFolder("[Island]\nSize = 361\n"), "lobby", "seed 12345", "start", "wait 1", "world");
             Assert.Contains("world: Large, 4.3 km wide, 2.2x the area, gentle slopes True, seed 12345", log);
             Assert.DoesNotContain("Error", log);
             Assert.DoesNotContain("already on", log);
@@ -52,7 +44,7 @@ namespace BigIslands.Tests
         [Fact]
         public void PercentagesScaleEachSpawner()
         {
-            var log = Script.Run(Configured("[Island]\nSize = 181\n[Density]\nAutoBalance = false\nCaves = 0\nCamps = 25\nShrines = 300\n"),
+            var log = Script.Run(Script.NewFolder("[Island]\nSize = 181\n[Density]\nAutoBalance = false\nCaves = 0\nCamps = 25\nShrines = 300\n"),
                                  "lobby", "seed 4", "start", "wait 1", "world");
             Assert.Contains("CaveSpawner: minCaves 0, maxCaves 0, placed 0", log);
             Assert.Contains("CampSpawner: minCaves 1, maxCaves 1, placed 1", log);
@@ -73,7 +65,7 @@ namespace BigIslands.Tests
         [Fact]
         public void ASavedWorldComesBackForItsSeed()
         {
-            var folder = Configured("[Island]\nSize = 361\n");
+            var folder = Script.NewFolder("[Island]\nSize = 361\n");
             var worlds = Path.Combine(Path.GetDirectoryName(Script.Config(folder)), "BigIslands.worlds.txt");
             File.WriteAllLines(worlds, Enumerable.Range(1, 299).Select(s => s + "=241,1,100,100,100,100,100")
                 .Concat(new[] { "x7=181,1,100,100,100,100,100", "=181,1,100,100,100,100,100", "777=481,0,100,100,100,100,50", "777=181,1,100,100,100,100,100" }));
