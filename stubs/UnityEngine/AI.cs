@@ -14,16 +14,13 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        private Vector3 _nav;
-        private bool _placed;
-
         public float baseOffset { get; set; }
 
         /// <summary>
-        /// Stand-in only: where the agent stands on the nav mesh. Until it is set, it is taken from
-        /// the object's position when the agent awakes and again at its Start.
+        /// Stand-in only: where the agent stands on the nav mesh; taken from the object's
+        /// position when the agent awakes, until set.
         /// </summary>
-        public Vector3 navPosition { get { return _nav; } set { _nav = value; _placed = true; } }
+        public Vector3 navPosition { get; set; }
 
         /// <summary>Enabled, the nav mesh built, and the nav position's x,z inside its area.</summary>
         public bool isOnNavMesh
@@ -32,22 +29,18 @@ namespace UnityEngine.AI
             {
                 var lo = NavMesh.area.min;
                 var hi = NavMesh.area.max;
-                return enabled && NavMesh.built && _nav.x >= lo.x && _nav.x <= hi.x && _nav.z >= lo.z && _nav.z <= hi.z;
+                return enabled && NavMesh.built && navPosition.x >= lo.x && navPosition.x <= hi.x && navPosition.z >= lo.z && navPosition.z <= hi.z;
             }
         }
 
-        private void Awake() { Take(); }
-
-        private void Start() { if (!_placed) Take(); }
-
-        private void Take()
+        private void Awake()
         {
-            _nav = transform.position - Vector3.up * (baseOffset * transform.lossyScale.y);
+            navPosition = transform.position - Vector3.up * (baseOffset * transform.lossyScale.y);
         }
 
         private void Update()
         {
-            transform.position = _nav + Vector3.up * (baseOffset * transform.lossyScale.y);
+            transform.position = navPosition + Vector3.up * (baseOffset * transform.lossyScale.y);
         }
     }
 }
