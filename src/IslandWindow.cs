@@ -351,9 +351,10 @@ namespace BigIslands
         private static int Percent(int value, string title)
         {
             float p = Ob.SliderRow(value, 0f, 300f, title, value == 0 ? "None" : value.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%", null);
-            // Snaps to 25% steps: 137 gives 5.48, rounded to 5, so 125. Mathf.RoundToInt rounds
-            // halves to even, so 62.5 gives 2.5 and then 50.
-            return Mathf.RoundToInt(p / 25f) * 25;
+            // A moved slider snaps to 25% steps: 137 gives 5.48, rounded to 5, so 125.
+            // Mathf.RoundToInt rounds halves to even, so 62.5 gives 2.5 and then 50. An untouched
+            // one keeps its value, so a configured 110 isn't rewritten as 100.
+            return p == value ? value : Mathf.RoundToInt(p / 25f) * 25;
         }
     }
 }

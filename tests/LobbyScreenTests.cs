@@ -35,6 +35,16 @@ namespace BigIslands.Tests
         }
 
         [Fact]
+        public void MovingOneSliderLeavesTheOtherPercentagesAsConfigured()
+        {
+            var folder = Script.NewFolder("[Density]\nAutoBalance = false\nShrines = 110\n");
+            Script.Run(folder, "lobby", "wait 1", "key F10", "slide Custom size 361", "click DONE");
+            var config = File.ReadAllText(Script.Config(folder));
+            Assert.Contains("Size = 361", config);
+            Assert.Contains("Shrines = 110", config);
+        }
+
+        [Fact]
         public void AMemberSeesTheWindowGreyed()
         {
             var folder = Script.NewFolder();
