@@ -18,19 +18,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
-    /// <summary>A loaded plugin: its attribute and, once made, its component.</summary>
+    /// <summary>A loaded plugin: its attribute.</summary>
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -48,7 +45,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Instance = this };
+            Info = new PluginInfo { Metadata = meta };
             Logger = new ManualLogSource(meta.Name);
             Directory.CreateDirectory(Paths.ConfigPath);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));

@@ -126,7 +126,7 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition Definition { get; protected set; }
         public ConfigDescription Description { get; protected set; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         /// <summary>Invariant text: enums by name, bools as true/false.</summary>
         internal static string ToText(object value)
@@ -148,7 +148,7 @@ namespace BepInEx.Configuration
             _value = Clamp(value);
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue { get => Value; }
 
         /// <summary>Clamped to the range, if any; a changed value saves the file at once.</summary>
         public T Value

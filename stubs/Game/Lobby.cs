@@ -174,7 +174,7 @@ public class NetworkController : MonoBehaviour
         if (!loading || Time.frameCount <= startFrame) return;
         var menu = FindObjectOfType<MenuUI>();
         if (menu != null) Destroy(menu.gameObject);
-        GameScene.Load(GameManager.seed);
+        GameScene.Load();
         loading = false;
     }
 }

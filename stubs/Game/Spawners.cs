@@ -108,13 +108,11 @@ public class GenerateNavmesh : MonoBehaviour
     }
 }
 
-/// <summary>A walking mob; its NavMeshAgent is added before it.</summary>
+/// <summary>A walking mob; its NavMeshAgent is added before it. Awake is where the plugin hooks in.</summary>
 public class Mob : MonoBehaviour
 {
-    internal NavMeshAgent agent;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { agent = GetComponent<NavMeshAgent>(); }
+    private void Awake() { }
 }
 
 public class MobFlying : Mob

@@ -150,11 +150,10 @@ public static class GameScene
     internal static Mesh Box;
     internal static Material Standard;
 
-    /// <summary>The game scene for a seed, at the size MapGenerator.mapChunkSize holds.</summary>
-    public static void Load(int seed)
+    /// <summary>The game scene for GameManager's seed, at the size MapGenerator.mapChunkSize holds.</summary>
+    public static void Load()
     {
         if (_scene != null) Object.Destroy(_scene);
-        GameManager.seed = seed;
         NavMesh.built = false;
         var corners = new Vector3[8];
         for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2) - 0.5f);

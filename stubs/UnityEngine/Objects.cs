@@ -105,7 +105,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
-        public Component GetComponent(Type type) { return Components.FirstOrDefault(type.IsInstanceOfType); }
         public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return transform.GetComponentsInChildren<T>(includeInactive); }
 
@@ -128,7 +127,6 @@ namespace UnityEngine
         public Transform transform { get { return gameObject.transform; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
 
         /// <summary>This object's component, else the nearest parent's.</summary>
         public T GetComponentInParent<T>()

@@ -88,7 +88,8 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }    }
+        public Mesh sharedMesh { get; set; }
+    }
 
     public class Renderer : Component
     {
