@@ -3,7 +3,6 @@
  * rules they rest on: the ground's split, the fog's end and steep faces.
  */
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -113,12 +112,8 @@ namespace BigIslands.Tests
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new Vector3[70], triangles = new[] { 0, 1, 2 } };
             var renderer = go.AddComponent<MeshRenderer>();
             var performance = go.AddComponent<Performance>();
-            var output = new StringWriter();
-            var old = System.Console.Out;
-            System.Console.SetOut(output);
-            typeof(Performance).GetMethod("Setup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(performance, null);
-            System.Console.SetOut(old);
-            Assert.Contains("the ground isn't a square grid, left in one piece", output.ToString());
+            var log = Script.Printed(() => typeof(Performance).GetMethod("Setup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(performance, null));
+            Assert.Contains("the ground isn't a square grid, left in one piece", log);
             Assert.True(renderer.enabled);
         }
 

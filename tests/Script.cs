@@ -39,10 +39,16 @@ namespace BigIslands.Tests
 
         public static string Run(Host host, params string[] lines)
         {
+            return Printed(() => host.Run(new StringReader(string.Join("\n", lines))));
+        }
+
+        /// <summary>All that the action printed.</summary>
+        public static string Printed(Action action)
+        {
             var old = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
-            try { host.Run(new StringReader(string.Join("\n", lines))); }
+            try { action(); }
             finally { Console.SetOut(old); }
             return output.ToString();
         }
