@@ -5,8 +5,6 @@
  * point numbers.
  */
 using System.Collections.Generic;
-using HarmonyLib;
-using UnityEngine;
 
 namespace BigIslands
 {

@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using BepInEx.Logging;
 using HarmonyLib;
 using Steamworks;
 using Steamworks.Data;

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Globalization;
-using UnityEngine;
 
 namespace BigIslands
 {
