@@ -156,9 +156,9 @@ namespace BigIslands
             // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so these are
             // the field's bottom-left and top-right corners. Screen y grows upward, hence the flip
             // to GUI coordinates below, plus a gap of 6% of the screen height under the field.
-            Vector2 tl = RectTransformUtility.WorldToScreenPoint(cam, Corners[0]);
-            Vector2 br = RectTransformUtility.WorldToScreenPoint(cam, Corners[2]);
-            var r = new Rect(tl.x, Screen.height - tl.y + Screen.height * 0.06f, br.x - tl.x, h);
+            Vector2 bottomLeft = RectTransformUtility.WorldToScreenPoint(cam, Corners[0]);
+            Vector2 topRight = RectTransformUtility.WorldToScreenPoint(cam, Corners[2]);
+            var r = new Rect(bottomLeft.x, Screen.height - bottomLeft.y + Screen.height * 0.06f, topRight.x - bottomLeft.x, h);
 
             // Too narrow or off screen: fall back to the fixed spot.
             bool fits = r.width >= 120f && r.x >= 0 && r.xMax <= Screen.width && r.y >= 0 && r.yMax <= Screen.height;
@@ -219,7 +219,7 @@ namespace BigIslands
         private static void SetNormal()
         {
             // Same values as the NORMAL preset, with auto balance on and every density at 100%.
-            Plugin.Size.Value = 241;
+            Plugin.Size.Value = WorldSettings.VanillaSize;
             Plugin.AutoBalance.Value = true;
             Plugin.Shrines.Value = Plugin.Buildings.Value = Plugin.Caves.Value = Plugin.Camps.Value = Plugin.Wildlife.Value = 100;
         }
@@ -232,7 +232,7 @@ namespace BigIslands
             WorldSettings shown = host ? world : LobbySync.HostChoice ?? WorldSettings.Vanilla;
             // Only a host editing a fresh world, with no conflicting mod, may change anything;
             // everyone else gets the same controls greyed out.
-            bool open = host && !fromSave && !Plugin.Blocked;
+            bool editable = host && !fromSave && !Plugin.Blocked;
 
             bool close = Ob.Header("Big Islands · " + Plugin.WindowKey.Value.ToString(), "Island", Array.Empty<Action>());
 
@@ -248,7 +248,7 @@ namespace BigIslands
             bool wasEnabled = GUI.enabled;
             // GUI.enabled is saved and restored so the greying does not spread to the header, the
             // player line or DONE.
-            GUI.enabled = wasEnabled & open;
+            GUI.enabled = wasEnabled & editable;
 
             Ob.SectionTitle("Size");
             GUILayout.BeginHorizontal();
@@ -259,8 +259,8 @@ namespace BigIslands
             GUILayout.Space(6f);
             // The slider value is snapped by WorldSettings.SnapSize; it is only written back
             // below, and only for the host.
-            int size = WorldSettings.SnapSize(Ob.SliderRow(shown.Size, 181f,
-                601f, "Custom size", shown.Describe(),
+            int size = WorldSettings.SnapSize(Ob.SliderRow(shown.Size, WorldSettings.MinSize,
+                WorldSettings.MaxSize, "Custom size", shown.Describe(),
                 "Bigger islands take longer to load and need a faster PC."));
 
             Ob.SectionTitle("Balance");
@@ -285,7 +285,7 @@ namespace BigIslands
             GUI.enabled = wasEnabled;
             // Each value is written only if it differs from what was shown, so controls that were
             // not touched never overwrite config entries.
-            if (open && GUI.changed)
+            if (editable && GUI.changed)
             {
                 if (size != shown.Size) Plugin.Size.Value = size;
                 if (balance != autoBalance) Plugin.AutoBalance.Value = balance;
@@ -310,7 +310,7 @@ namespace BigIslands
             Ob.KeyHint("ESC", "Close");
             GUILayout.FlexibleSpace();
             // RESET is greyed like the other controls, but DONE and ESC always work.
-            GUI.enabled = wasEnabled & open;
+            GUI.enabled = wasEnabled & editable;
             if (GUILayout.Button("RESET", Ob.Ghost, GUILayout.Width(100f), GUILayout.Height(40f))) SetNormal();
             GUI.enabled = wasEnabled;
             GUILayout.Space(8f);
