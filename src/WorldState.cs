@@ -20,11 +20,11 @@ namespace BigIslands;
 /// </summary>
 internal static class WorldState
 {
-    /// <summary>The tallest a rise may be, counted across one ground square.</summary>
+    /// <summary>The steepest slope the ground may keep, in degrees.</summary>
     private const float MaxSlope = 40f;
 
     /// <summary>
-    /// Ground squares per chunk side: a size of 241 gives (241 - 1) / 15 = 16 cells a side, so 256
+    /// Ground squares per chunk side: a size of 241 gives (241 - 1) / 15 = 16 chunks a side, so 256
     /// chunks.
     /// </summary>
     private const int ChunkCells = 15;
@@ -71,20 +71,20 @@ internal static class WorldState
         if (Current.ShapesTerrain)
         {
             // Slopes are limited on real heights (curve times multiplier), not on raw noise, so
-            // MaxSlope is in world units.
+            // the MaxSlope angle holds in the world.
             var data = gen.terrainData;
             int w = noise.GetLength(0), h = noise.GetLength(1);
-            var raw = new float[w, h];
+            var heights = new float[w, h];
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
-                    raw[x, y] = data.heightCurve.Evaluate(noise[x, y]) * data.heightMultiplier;
+                    heights[x, y] = data.heightCurve.Evaluate(noise[x, y]) * data.heightMultiplier;
 
-            var level = TerrainMath.LimitSlope(raw, MaxSlope);
+            var level = TerrainMath.LimitSlope(heights, MaxSlope);
 
             // The time of the curve's last key, handed to ApplyHeights together with both height
             // grids.
             float top = data.heightCurve[data.heightCurve.length - 1].time;
-            TerrainMath.ApplyHeights(noise, raw, level, data.heightCurve.Evaluate, top, data.heightMultiplier);
+            TerrainMath.ApplyHeights(noise, heights, level, data.heightCurve.Evaluate, top, data.heightMultiplier);
         }
         // Stored whether or not it was shaped, so the prefix can reuse it and the postfix sees it
         // as done.
@@ -109,10 +109,10 @@ internal static class WorldState
         if (resources.activeSelf)
             Plugin.Log.LogWarning("resource generators were already on, structure counts may be off");
 
-        int cells = (Current.Size - 1) / ChunkCells;
+        int chunksPerSide = (Current.Size - 1) / ChunkCells;
 
         foreach (var c in resources.GetComponentsInChildren<DrawChunks>(true))
-            c.nChunks = cells * cells;
+            c.nChunks = chunksPerSide * chunksPerSide;
 
         foreach (var s in resources.GetComponentsInChildren<StructureSpawner>(true))
             s.nShrines = Scale(s.nShrines, s.name == "ShrineGenerator" ? Current.Shrines : Current.Buildings);
@@ -146,7 +146,7 @@ internal static class WorldState
         if (percent <= 0) return 0;
         // A zero or negative percent turns a spawner off; otherwise at least one is kept. Example:
         // vanilla 10, area factor 4, 50 percent gives 10 * 4 * 50 / 100 = 20.
-        return Math.Max(1, (int)Math.Round((double)(vanilla * Current.AreaFactor * percent / 100f)));
+        return Math.Max(1, (int)Math.Round(vanilla * Current.AreaFactor * percent / 100f));
     }
 
     private const float SeaOverSize = 12f;
