@@ -281,7 +281,7 @@ namespace BigIslands
                     // without the marker, seen stays null.
                     if (__0.UnreadLength() >= 32 && __0.ReadInt() == Magic)
                     {
-                        var ints = new int[7];
+                        var ints = new int[WorldSettings.IntCount];
                         for (int i = 0; i < ints.Length; i++) ints[i] = __0.ReadInt();
                         seen = WorldSettings.FromInts(ints);
                         if (seen == null)

@@ -104,7 +104,7 @@ namespace BigIslands
             // Order matters: a block always gives the vanilla world, then a remembered save beats
             // the configuration.
             if (Blocked) return WorldSettings.Vanilla;
-            var saved = SavedWorlds.ForSelectedSave(out bool saveSelected);
+            var saved = SavedWorlds.ForSelectedSave(out _);
             if (saved != null) { fromSave = true; return saved; }
             var size = WorldSettings.SnapSize(Size.Value);
             // Auto balance sets only the size; every percentage stays at 100.

@@ -84,7 +84,7 @@ namespace BigIslands
         public static WorldSettings FromInts(int[] v)
         {
             if (v == null || v.Length != IntCount || v[0] != SnapSize(v[0])) return null;  // wrong count or a size that isn't allowed
-            for (int i = 2; i < 7; i++) if (v[i] < 0 || v[i] > 300) return null; // percentages out of range
+            for (int i = 2; i < IntCount; i++) if (v[i] < 0 || v[i] > 300) return null; // percentages out of range
             return new WorldSettings
             {
                 Size = v[0],
@@ -135,7 +135,7 @@ namespace BigIslands
         public string Describe()
         {
             // At 481 cells this is 5.772 km, shown as 5.8, with an area factor of about 3.98.
-            float kilometres = Size * 12f / 1000f;
+            float kilometres = Size * TerrainMath.CellWidth / 1000f;
             return string.Format(CultureInfo.InvariantCulture, "{0}, {1:0.0} km wide, {2:0.0}x the area",
                 SizeName, kilometres, AreaFactor);
         }
