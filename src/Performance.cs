@@ -23,7 +23,7 @@ namespace BigIslands
     {
         private const float FullDetailDistance = 240f;
         private const float SmallThingsDistance = 300f;
-        private const int TileCells = 60;              // vertices per tile side, the grid stride
+        private const int TileCells = 60;              // grid squares per tile side
         private const float CullInterval = 0.5f;
         private const float LogInterval = 60f;
 
@@ -57,7 +57,7 @@ namespace BigIslands
             // All is true for an empty keyword list, so a Standard material with no keywords
             // qualifies too.
             return m != null && m.shader != null && m.shader.name == "Standard"
-                   && Enumerable.All(m.shaderKeywords, k => k == "_NORMALMAP");
+                   && m.shaderKeywords.All(k => k == "_NORMALMAP");
         }
 
         /// <summary>
@@ -264,15 +264,15 @@ namespace BigIslands
                 if (generator == null || generator.resourcePrefabs == null || generator.resourcePrefabs.Length == 0) return;
                 // True only if every prefab exists and has a PickupInteract; one null prefab makes
                 // it false.
-                bool rough = generator.resourcePrefabs.All(p => p.prefab != null
+                bool pickupsOnly = generator.resourcePrefabs.All(p => p.prefab != null
                           && p.prefab.GetComponent<PickupInteract>() != null);
-                if (rough) __instance.drawDistance = Mathf.Min(__instance.drawDistance, SmallThingsDistance);
+                if (pickupsOnly) __instance.drawDistance = Mathf.Min(__instance.drawDistance, SmallThingsDistance);
                 foreach (var r in generator.resourcePrefabs.Where(p => p.prefab != null)
                                             .SelectMany(p => p.prefab.GetComponentsInChildren<Renderer>(true)))
                 {
                     // These are the prefabs' own renderers and shared materials, so the changes
                     // reach everything spawned from them and every other user of those materials.
-                    if (rough) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    if (pickupsOnly) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     foreach (var m in r.sharedMaterials)
                         if (CanInstance(m)) m.enableInstancing = true;
                 }
