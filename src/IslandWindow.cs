@@ -194,7 +194,7 @@ namespace BigIslands
             GUILayout.FlexibleSpace();
 
             GUILayout.BeginHorizontal();
-            bool start = GUILayout.Button("START ANYWAY", Ob.Danger_, GUILayout.Width(150f), GUILayout.Height(40f));
+            bool start = GUILayout.Button("START ANYWAY", Ob.DangerButton, GUILayout.Width(150f), GUILayout.Height(40f));
             GUILayout.FlexibleSpace();
             bool normal = GUILayout.Button("USE NORMAL ISLAND", Ob.Primary, GUILayout.Width(210f), GUILayout.Height(40f));
             GUILayout.EndHorizontal();
@@ -304,7 +304,7 @@ namespace BigIslands
             GUILayout.Label(Players(ready), ready ? Ob.Status : Ob.Warning);
 
             GUILayout.Space(8f);
-            Ob.Line_();
+            Ob.Line();
             GUILayout.Space(12f);
             GUILayout.BeginHorizontal();
             Ob.KeyHint("ESC", "Close");

@@ -20,7 +20,7 @@ namespace MuckModsShared
         private static readonly Color Edge = new Color(1f, 1f, 1f, 0.14f);
         private static readonly Color Raised = new Color(0.22f, 0.24f, 0.27f);
 
-        public static GUIStyle Window, Primary, Button, Ghost, Danger_, LabelStrong, Muted, Warning, Status;
+        public static GUIStyle Window, Primary, Button, Ghost, DangerButton, LabelStrong, Muted, Warning, Status;
         private static GUIStyle _title, _section, _key, _rule;
 
         private static readonly Dictionary<Color, Texture2D> Solids = new Dictionary<Color, Texture2D>();
@@ -36,7 +36,7 @@ namespace MuckModsShared
             Button = ButtonStyle(Raised, Text);
             Ghost = ButtonStyle(Color.clear, Text);
             Ghost.normal.background = Chamfer(Color.clear, 4, Edge, false);
-            Danger_ = ButtonStyle(Danger, Color.white);
+            DangerButton = ButtonStyle(Danger, Color.white);
             LabelStrong = LabelStyle(Text, 15, FontStyle.Bold);
             Muted = LabelStyle(Dim, 13, FontStyle.Normal);
             Warning = LabelStyle(Accent, 13, FontStyle.Bold);
@@ -142,7 +142,7 @@ namespace MuckModsShared
             GUILayout.Space(14f);
             GUILayout.EndHorizontal();
             GUILayout.Space(10f);
-            Line_();
+            Line();
             return close;
         }
 
@@ -180,7 +180,7 @@ namespace MuckModsShared
         }
 
         /// <summary>A thin horizontal rule.</summary>
-        public static void Line_() { GUILayout.Box(string.Empty, _rule, GUILayout.Height(1f)); }
+        public static void Line() { GUILayout.Box(string.Empty, _rule, GUILayout.Height(1f)); }
 
         /// <summary>A key cap followed by what the key does.</summary>
         public static void KeyHint(string key, string what)
