@@ -1,5 +1,5 @@
 /*
- * Jobs 10 and 11: the performance work once the world exists and the mobs' grounding, with the
+ * The performance work once the world exists and the mobs' grounding, with the
  * rules they rest on: the ground's split, the fog's end and steep faces.
  */
 using System.Globalization;

@@ -1,5 +1,5 @@
 /*
- * Jobs 1 and 2: loading with the config file, and the block while a conflicting plugin is installed.
+ * Loading with the config file, and the block while a conflicting plugin is installed.
  */
 using System.IO;
 using System.Linq;

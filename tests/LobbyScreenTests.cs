@@ -1,6 +1,6 @@
 /*
- * Job 3 and the keybind hub (job 12): the island button and window on the lobby screen, the
- * toast, and the hub's rebinding, with the rules they rest on.
+ * The island button and window on the lobby screen, the
+ * toast, and the keybind hub's rebinding, with the rules they rest on.
  */
 using System.IO;
 using Xunit;

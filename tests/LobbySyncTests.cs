@@ -1,5 +1,5 @@
 /*
- * Jobs 5, 6, 7 and 9: lobby sync, the start guard, the start packet and the ground check, with
+ * Lobby sync, the start guard, the start packet and the ground check, with
  * the owner-id check on the host's choice and the rules of comparing grounds.
  */
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Jobs 4 and 8: the world of the chosen size and the saved worlds, with the rules of scaling the
+ * The world of the chosen size and the saved worlds, with the rules of scaling the
  * spawners and widening the sea.
  */
 using System.Globalization;
